@@ -79,7 +79,7 @@ namespace MathcadEFIPlugin
         {
             get
             {
-                return Path.Combine(AssemblyDirectory, "userefi\\");
+                return Path.Combine(AssemblyDirectory, "userefi" + Path.DirectorySeparatorChar);
             }
         }
 
