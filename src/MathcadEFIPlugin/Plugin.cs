@@ -218,11 +218,9 @@ namespace MathcadEFIPlugin
             functions = new List<TermInfo>();
 
             Version v = Assembly.GetExecutingAssembly().GetName().Version;
-            int Buld = v.Build;
-            int Revision = v.Revision;
             DateTime date = new DateTime(2000, 1, 1);
-            date = date.AddDays(Buld);
-            date = date.AddSeconds(2 * Revision);
+            date = date.AddDays(v.Build);
+            date = date.AddSeconds(2 * v.Revision);
 
             LogInfo(
                 string.Format(
