@@ -254,11 +254,11 @@ namespace MathcadEFIPlugin
                     return;
                 }
                 Assembly a = Assembly.LoadFile(Path.Combine(AssemblyDirectory, "mcaduser.dll"));
-                Type types = a.GetType("MathcadEFI.CEFIManager");
-                if (types != null)
+                Type managerType = a.GetType("MathcadEFI.CEFIManager");
+                if (managerType != null)
                 {
-                    types.InvokeMember("LoadLibraries", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { UserEfiDirectory });
-                    functions = (List<TermInfo>)types.GetField("TermInfoFuncN", BindingFlags.Static | BindingFlags.Public | BindingFlags.GetField).GetValue(null);
+                    managerType.InvokeMember("LoadLibraries", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { UserEfiDirectory });
+                    functions = (List<TermInfo>)managerType.GetField("TermInfoFuncN", BindingFlags.Static | BindingFlags.Public | BindingFlags.GetField).GetValue(null);
                 }
             }
             catch (Exception ex)
@@ -273,10 +273,10 @@ namespace MathcadEFIPlugin
             try
             {
                 Assembly a = Assembly.LoadFile(Path.Combine(AssemblyDirectory, "mcaduser.dll"));
-                Type types = a.GetType("MathcadEFI.CEFIManager");
-                if (types != null)
+                Type managerType = a.GetType("MathcadEFI.CEFIManager");
+                if (managerType != null)
                 {
-                    types.InvokeMember("FreeLibraries", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
+                    managerType.InvokeMember("FreeLibraries", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
                 }
                 string efiPath= Path.Combine(UserEfiDirectory, "efi.txt");
                 if (File.Exists(efiPath))
@@ -315,7 +315,7 @@ namespace MathcadEFIPlugin
                 return false;
             }
             Assembly a = Assembly.LoadFile(Path.Combine(AssemblyDirectory, "mcaduser.dll"));
-            Type types = a.GetType("MathcadEFI.CEFIManager");
+            Type managerType = a.GetType("MathcadEFI.CEFIManager");
 
             foreach (TermInfo fn in functions)
             {
@@ -343,7 +343,7 @@ namespace MathcadEFIPlugin
                 return false;
             }
             Assembly a = Assembly.LoadFile(Path.Combine(AssemblyDirectory, "mcaduser.dll"));
-            Type types = a.GetType("MathcadEFI.CEFIManager");
+            Type managerType = a.GetType("MathcadEFI.CEFIManager");
 
             for (int i = 0; i < functions.Count; i++)
             {
@@ -354,7 +354,7 @@ namespace MathcadEFIPlugin
                     bool ok = false;
                     try
                     {
-                        ok = (bool)types.InvokeMember("NumericEvaluation", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, p);
+                        ok = (bool)managerType.InvokeMember("NumericEvaluation", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, p);
                         result = (TNumber)p[3];
                     }
                     catch (Exception ex)
